@@ -29,9 +29,8 @@ namespace Authh
                     
                     foreach (var line in lines)
                     {
-                        // A line is read only if it splits into exactly two parts, so a value that
-                        // itself contains '=' is skipped and that setting keeps its default.
-                        var parts = line.Split('=');
+                        // A line is split at its first '=' only, so a value may itself contain '='.
+                        var parts = line.Split(new[] { '=' }, 2);
                         if (parts.Length == 2)
                         {
                             switch (parts[0].Trim())
@@ -49,6 +48,9 @@ namespace Authh
                                     // Turns the stored hex back into the password; if that fails,
                                     // the stored text is kept as it is.
                                     settings.SavedPassword = UnprotectPassword(parts[1].Trim());
+                                    break;
+                                case nameof(IsDarkTheme):
+                                    settings.IsDarkTheme = bool.Parse(parts[1].Trim());
                                     break;
                             }
                         }

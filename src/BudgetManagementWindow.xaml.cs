@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -40,9 +41,9 @@ namespace Authh
                 return;
             }
             
-            // Parsing follows the current culture, while the input filter only admits '.' as a
-            // separator. Zero is accepted and negatives are rejected.
-            if (!decimal.TryParse(txtNewBudget.Text, out decimal newBudget) || newBudget < 0)
+            // Parsing uses the invariant culture, whose '.' is the separator the input filter
+            // admits. Zero is accepted and negatives are rejected.
+            if (!decimal.TryParse(txtNewBudget.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal newBudget) || newBudget < 0)
             {
                 MessageBox.Show("Введите корректное значение бюджета", "Ошибка", 
                     MessageBoxButton.OK, MessageBoxImage.Error);

@@ -1368,6 +1368,6 @@ namespace Authh
             }
         }
 
-        private static string ConnectionString = "Data Source=203.0.113.10,1433;Initial Catalog=puro_system;User ID=sa;Password=<DB_PASSWORD>;TrustServerCertificate=True;Connect Timeout=10";
+        private static string ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["PuroSystem"].ConnectionString;
     }
 }

@@ -22,8 +22,8 @@ namespace Authh
         {
             try
             {
-                // The "?." yields null when nothing is selected, so the empty check below also
-                // covers an empty combo box.
+                // The "?." yields null when nothing is selected, so the empty check below covers
+                // that case.
                 string newStatus = (cmbNewStatus.SelectedItem as ComboBoxItem)?.Content.ToString();
                 if (string.IsNullOrEmpty(newStatus))
                 {
