@@ -12,6 +12,7 @@ namespace Authh
     {
         private readonly string _email;
         private readonly string _code;
+        private bool _codeConfirmed;
 
         /// <summary>
         /// Получает email, на который отправлен код, после ввода верного кода.
@@ -58,6 +59,7 @@ namespace Authh
                 return;
             }
 
+            _codeConfirmed = true;
             CodeVerified?.Invoke(_email);
             this.Close();
         }
@@ -66,13 +68,18 @@ namespace Authh
         {
             var loginWindow = new Login();
             loginWindow.Show();
+            this.Close();
+        }
 
-            // Окно восстановления пароля скрыто, пока открыто это окно: закрываем и его
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            // Окно восстановления пароля скрыто, пока открыто это окно: если код не подтвержден
+            // (назад ко входу или крестик), закрываем и его, чтобы не осталось невидимых окон
+            if (_codeConfirmed) return;
             foreach (var window in Application.Current.Windows.OfType<RecoveryPass>().ToList())
             {
                 window.Close();
             }
-            this.Close();
         }
     }
 }
