@@ -18,9 +18,16 @@ namespace Authh
         public CategoryEditWindow(Category category)
         {
             InitializeComponent();
-            // The passed object is edited in place, so the caller's instance changes even when
-            // saving fails.
-            _category = category;
+            // A copy is edited, so a failed save leaves the caller's instance unchanged; after a
+            // successful save the caller reloads the list.
+            _category = new Category
+            {
+                Id = category.Id,
+                Name = category.Name,
+                Description = category.Description,
+                IsActive = category.IsActive,
+                CreatedDate = category.CreatedDate
+            };
             
             txtTitle.Text = "Редактирование категории";
             LoadCategoryData();

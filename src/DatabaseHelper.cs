@@ -858,7 +858,9 @@ namespace Authh
             using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
             {
                 conn.Open();
-                using (var transaction = conn.BeginTransaction())
+                // Прочитанный бюджет заблокирован до конца транзакции: две заявки не пройдут проверку
+                // на одни и те же средства
+                using (var transaction = conn.BeginTransaction(System.Data.IsolationLevel.RepeatableRead))
                 {
                     try
                     {
@@ -1150,16 +1152,22 @@ namespace Authh
                 {
                     conn.Open();
 
-                    // Удаляем старые разрешения
-                    string deletePermsQuery = "DELETE FROM user_permissions WHERE user_id = @user_id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(deletePermsQuery, conn))
+                    // Удаление и добавление в одной транзакции: при ошибке остаются старые разрешения,
+                    // а ошибка доходит до UpdateUser
+                    using (var transaction = conn.BeginTransaction())
                     {
-                        cmd.Parameters.AddWithValue("@user_id", userId);
-                        cmd.ExecuteNonQuery();
-                    }
+                        // Удаляем старые разрешения
+                        string deletePermsQuery = "DELETE FROM user_permissions WHERE user_id = @user_id";
+                        using (var cmd = new System.Data.SqlClient.SqlCommand(deletePermsQuery, conn, transaction))
+                        {
+                            cmd.Parameters.AddWithValue("@user_id", userId);
+                            cmd.ExecuteNonQuery();
+                        }
 
-                    // Добавляем новые разрешения на основе роли
-                    AddDefaultPermissions(userId, role, conn, null);
+                        // Добавляем новые разрешения на основе роли
+                        AddDefaultPermissions(userId, role, conn, transaction);
+                        transaction.Commit();
+                    }
                 }
             }
             catch (Exception ex)
@@ -1167,6 +1175,7 @@ namespace Authh
 #if DEBUG
                 Debug.WriteLine($"Ошибка обновления разрешений: {ex.Message}");
 #endif
+                throw;
             }
         }
 
@@ -1238,14 +1247,15 @@ namespace Authh
                     ? new System.Data.SqlClient.SqlCommand(query, connection, transaction)
                     : new System.Data.SqlClient.SqlCommand(query, connection))
                 {
+                    // Нет строки бюджета - бюджет не задан
                     var result = cmd.ExecuteScalar();
-                    return result != null ? Convert.ToDecimal(result) : 1000000;
+                    return result != null ? Convert.ToDecimal(result) : 0;
                 }
             }
             catch (Exception ex)
             {
                 Debug.WriteLine($"Ошибка получения бюджета: {ex.Message}");
-                return 1000000;
+                throw;
             }
             finally
             {

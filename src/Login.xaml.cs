@@ -12,6 +12,9 @@ namespace Authh
 {
     public partial class Login : Window
     {
+        // Идет вход: повторный клик или Enter не запускают второй
+        private bool _isLoggingIn;
+
         public Login()
         {
             InitializeComponent();
@@ -99,19 +102,23 @@ namespace Authh
 
         private void AttemptLogin()
         {
+            if (_isLoggingIn) return;
+
             var username = txtLogin.Text.Trim();
             var password = txtPassword.Password;
 
             if (!ValidateInput(username, password))
                 return;
+            _isLoggingIn = true;
             ShowLoadingAnimation();
 
             Task.Delay(800).ContinueWith(_ =>
             {
+                // Запрос к базе идет в фоне, окно и анимация не замирают
+                var result = AuthenticateUser(username, password);
+
                 this.Dispatcher.Invoke(() =>
                 {
-                    var result = AuthenticateUser(username, password);
-
                     if (result.Success)
                     {
                         PlayLoginSuccessAnimation();
@@ -123,6 +130,7 @@ namespace Authh
                     }
                     else
                     {
+                        _isLoggingIn = false;
                         HideLoadingAnimation();
                         FailedLogin(result.ErrorMessage);
                     }

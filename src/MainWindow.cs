@@ -32,7 +32,10 @@ namespace Authh
             UpdateStatistics();
 
             UpdateThemeButton();
-            ThemeManager.ThemeChanged += (s, e) => UpdateThemeButton();
+            // Статическое событие держит окно, поэтому отписываемся при закрытии
+            EventHandler themeChanged = (s, e) => UpdateThemeButton();
+            ThemeManager.ThemeChanged += themeChanged;
+            Closed += (s, e) => ThemeManager.ThemeChanged -= themeChanged;
         }
 
         private void LoadCurrentBudget()
