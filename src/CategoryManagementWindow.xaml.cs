@@ -26,19 +26,30 @@ namespace Authh
                 ShowLoading(true);
                 
                 // The query runs on a thread-pool thread. The catch below only covers starting the
-                // task; exceptions thrown inside the task do not reach it.
+                // task; a failure inside the task is caught there and reported on the UI thread.
                 System.Threading.Tasks.Task.Run(() =>
                 {
-                    _categories = DatabaseHelper.GetAllCategories();
-                    
-                    // Controls may only be touched on the UI thread, so the results are passed
-                    // back through the Dispatcher.
-                    this.Dispatcher.Invoke(() =>
+                    try
                     {
-                        dgCategories.ItemsSource = _categories;
-                        UpdateStatusText();
-                        ShowLoading(false);
-                    });
+                        _categories = DatabaseHelper.GetAllCategories();
+                        
+                        // Controls may only be touched on the UI thread, so the results are passed
+                        // back through the Dispatcher.
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            dgCategories.ItemsSource = _categories;
+                            UpdateStatusText();
+                            ShowLoading(false);
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            ShowLoading(false);
+                            MessageBox.Show($"Ошибка загрузки категорий: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                        });
+                    }
                 });
             }
             catch (Exception ex)

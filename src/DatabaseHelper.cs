@@ -67,6 +67,8 @@ namespace Authh
 #if DEBUG
                 Debug.WriteLine($"Ошибка загрузки профиля: {ex.Message}");
 #endif
+                // Ошибка - не "профиля нет": иначе SaveUserProfile вставит второй профиль
+                throw;
             }
             return null;
         }
@@ -283,6 +285,8 @@ namespace Authh
 #if DEBUG
                 Debug.WriteLine($"Ошибка загрузки категорий: {ex.Message}");
 #endif
+                // Ошибка - не пустой список: окна показывают ее сами
+                throw;
             }
             return categories;
         }
