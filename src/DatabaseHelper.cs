@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Windows;
 using MessageBox = System.Windows.MessageBox;
@@ -12,7 +13,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     return true;
@@ -20,7 +21,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка подключения к базе: {ex.Message}",
+                MessageBox.Show($"Ошибка подключения к базе: {ex.Message}",
                     "Ошибка подключения",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
@@ -33,11 +34,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "SELECT * FROM user_profiles WHERE user_id = @user_id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@user_id", userId);
 
@@ -77,7 +78,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
 
@@ -96,7 +97,7 @@ namespace Authh
                   bio = @bio, photo_url = @photo_url, updated_date = GETDATE() WHERE user_id = @user_id";
                     }
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@user_id", profile.UserId);
                         cmd.Parameters.AddWithValue("@phone", profile.Phone ?? (object)DBNull.Value);
@@ -124,7 +125,7 @@ namespace Authh
             List<Supplier> suppliers = new List<Supplier>();
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"SELECT s.*, u.full_name as created_by_name 
@@ -132,7 +133,7 @@ namespace Authh
                            LEFT JOIN users u ON s.created_by = u.id 
                            WHERE s.is_active = 1 
                            ORDER BY s.name";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         using (var reader = cmd.ExecuteReader())
                         {
@@ -168,12 +169,12 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"INSERT INTO suppliers (name, contact_person, phone, email, address, created_by)
                            VALUES (@name, @contact_person, @phone, @email, @address, @created_by)";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@name", supplier.Name);
                         cmd.Parameters.AddWithValue("@contact_person", supplier.ContactPerson ?? (object)DBNull.Value);
@@ -199,13 +200,13 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"UPDATE suppliers SET name = @name, contact_person = @contact_person, 
                            phone = @phone, email = @email, address = @address, updated_date = GETDATE()
                            WHERE id = @id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@name", supplier.Name);
                         cmd.Parameters.AddWithValue("@contact_person", supplier.ContactPerson ?? (object)DBNull.Value);
@@ -231,11 +232,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "UPDATE suppliers SET is_active = 0 WHERE id = @id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@id", supplierId);
                         return cmd.ExecuteNonQuery() > 0;
@@ -257,11 +258,11 @@ namespace Authh
             List<Category> categories = new List<Category>();
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "SELECT * FROM categories WHERE is_active = 1 ORDER BY name";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         using (var reader = cmd.ExecuteReader())
                         {
@@ -295,11 +296,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"INSERT INTO categories (name, description) VALUES (@name, @description)";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@name", category.Name);
                         cmd.Parameters.AddWithValue("@description", category.Description ?? (object)DBNull.Value);
@@ -321,11 +322,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"UPDATE categories SET name = @name, description = @description WHERE id = @id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@name", category.Name);
                         cmd.Parameters.AddWithValue("@description", category.Description ?? (object)DBNull.Value);
@@ -348,11 +349,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "UPDATE categories SET is_active = 0 WHERE id = @id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@id", categoryId);
                         return cmd.ExecuteNonQuery() > 0;
@@ -372,7 +373,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
 
@@ -381,7 +382,7 @@ namespace Authh
                         FROM users u 
                         WHERE u.username = @username AND u.password = @password AND u.is_active = 1";
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@username", username);
                         cmd.Parameters.AddWithValue("@password", password);
@@ -414,7 +415,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка аутентификации: {ex.Message}", "Ошибка",
+                MessageBox.Show($"Ошибка аутентификации: {ex.Message}", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
@@ -422,31 +423,31 @@ namespace Authh
         }
 
         // Вспомогательные методы
-        private static string GetString(System.Data.SqlClient.SqlDataReader reader, string columnName)
+        private static string GetString(SqlDataReader reader, string columnName)
         {
             int ordinal = reader.GetOrdinal(columnName);
             return reader.IsDBNull(ordinal) ? string.Empty : reader.GetString(ordinal);
         }
 
-        private static int GetInt32(System.Data.SqlClient.SqlDataReader reader, string columnName)
+        private static int GetInt32(SqlDataReader reader, string columnName)
         {
             int ordinal = reader.GetOrdinal(columnName);
             return reader.IsDBNull(ordinal) ? 0 : reader.GetInt32(ordinal);
         }
 
-        private static bool GetBoolean(System.Data.SqlClient.SqlDataReader reader, string columnName)
+        private static bool GetBoolean(SqlDataReader reader, string columnName)
         {
             int ordinal = reader.GetOrdinal(columnName);
             return !reader.IsDBNull(ordinal) && reader.GetBoolean(ordinal);
         }
 
-        private static DateTime GetDateTime(System.Data.SqlClient.SqlDataReader reader, string columnName)
+        private static DateTime GetDateTime(SqlDataReader reader, string columnName)
         {
             int ordinal = reader.GetOrdinal(columnName);
             return reader.IsDBNull(ordinal) ? DateTime.MinValue : reader.GetDateTime(ordinal);
         }
 
-        private static decimal GetDecimal(System.Data.SqlClient.SqlDataReader reader, string columnName)
+        private static decimal GetDecimal(SqlDataReader reader, string columnName)
         {
             int ordinal = reader.GetOrdinal(columnName);
             return reader.IsDBNull(ordinal) ? 0 : reader.GetDecimal(ordinal);
@@ -457,11 +458,11 @@ namespace Authh
             var permissions = new List<string>();
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "SELECT permission_code FROM user_permissions WHERE user_id = @user_id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@user_id", userId);
                         using (var reader = cmd.ExecuteReader())
@@ -488,11 +489,11 @@ namespace Authh
             List<User> users = new List<User>();
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "SELECT * FROM users WHERE is_active = 1 ORDER BY username";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         using (var reader = cmd.ExecuteReader())
                         {
@@ -518,7 +519,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка загрузки пользователей: {ex.Message}", "Ошибка",
+                MessageBox.Show($"Ошибка загрузки пользователей: {ex.Message}", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return users;
@@ -526,8 +527,8 @@ namespace Authh
 
         public static bool UserExists(string username)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
-            using (var cmd = new System.Data.SqlClient.SqlCommand("SELECT COUNT(*) FROM users WHERE username = @username", conn))
+            using (var conn = new SqlConnection(ConnectionString))
+            using (var cmd = new SqlCommand("SELECT COUNT(*) FROM users WHERE username = @username", conn))
             {
                 cmd.Parameters.AddWithValue("@username", username);
                 conn.Open();
@@ -538,7 +539,7 @@ namespace Authh
 
         public static int AddUser(User user)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+            using (var conn = new SqlConnection(ConnectionString))
             {
                 conn.Open();
                 using (var transaction = conn.BeginTransaction())
@@ -551,7 +552,7 @@ namespace Authh
                     VALUES (@username, @password, @full_name, @email, @role, @is_active, @is_admin);
                     SELECT SCOPE_IDENTITY();";
 
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(userQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(userQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@username", user.Username);
                             cmd.Parameters.AddWithValue("@password", user.Password);
@@ -589,7 +590,7 @@ namespace Authh
             }
         }
 
-        private static void AddDefaultPermissions(int userId, string role, System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
+        private static void AddDefaultPermissions(int userId, string role, SqlConnection connection, SqlTransaction transaction)
         {
             List<string> defaultPermissions = new List<string>
     {
@@ -619,7 +620,7 @@ namespace Authh
             string permQuery = "INSERT INTO user_permissions (user_id, permission_code) VALUES (@user_id, @permission)";
             foreach (string permission in defaultPermissions)
             {
-                using (var cmd = new System.Data.SqlClient.SqlCommand(permQuery, connection, transaction))
+                using (var cmd = new SqlCommand(permQuery, connection, transaction))
                 {
                     cmd.Parameters.AddWithValue("@user_id", userId);
                     cmd.Parameters.AddWithValue("@permission", permission);
@@ -632,14 +633,14 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"
                         INSERT INTO pending_registrations (username, password, full_name, email, role) 
                         VALUES (@username, @password, @full_name, @email, @role)";
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@username", user.Username);
                         cmd.Parameters.AddWithValue("@password", user.Password);
@@ -651,15 +652,15 @@ namespace Authh
                     }
                 }
             }
-            catch (System.Data.SqlClient.SqlException ex) when (ex.Number == 2627)
+            catch (SqlException ex) when (ex.Number == 2627)
             {
-                System.Windows.MessageBox.Show("Пользователь с таким логином уже ожидает подтверждения", "Ошибка",
+                MessageBox.Show("Пользователь с таким логином уже ожидает подтверждения", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка регистрации: {ex.Message}", "Ошибка",
+                MessageBox.Show($"Ошибка регистрации: {ex.Message}", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
@@ -670,11 +671,11 @@ namespace Authh
             List<User> pending = new List<User>();
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "SELECT * FROM pending_registrations ORDER BY created_date DESC";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         using (var reader = cmd.ExecuteReader())
                         {
@@ -697,7 +698,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка загрузки регистраций: {ex.Message}", "Ошибка",
+                MessageBox.Show($"Ошибка загрузки регистраций: {ex.Message}", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return pending;
@@ -705,7 +706,7 @@ namespace Authh
 
         public static bool ApproveRegistration(string username)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+            using (var conn = new SqlConnection(ConnectionString))
             {
                 conn.Open();
                 using (var transaction = conn.BeginTransaction())
@@ -715,7 +716,7 @@ namespace Authh
                         // Получаем данные заявки
                         User user = null;
                         string selectQuery = "SELECT * FROM pending_registrations WHERE username = @username";
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(selectQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(selectQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@username", username);
                             using (var reader = cmd.ExecuteReader())
@@ -745,7 +746,7 @@ namespace Authh
                     INSERT INTO users (username, password, full_name, email, role, is_active, is_admin) 
                     VALUES (@username, @password, @full_name, @email, @role, 1, 0)";
 
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(insertUserQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(insertUserQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@username", user.Username);
                             cmd.Parameters.AddWithValue("@password", user.Password);
@@ -758,7 +759,7 @@ namespace Authh
                         // Получаем ID пользователя
                      string getUserIdQuery = "SELECT id FROM users WHERE username = @username";
                         int userId;
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(getUserIdQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(getUserIdQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@username", user.Username);
                             userId = Convert.ToInt32(cmd.ExecuteScalar());
@@ -767,7 +768,7 @@ namespace Authh
 
                         // Удаляем из ожидающих
                         string deleteQuery = "DELETE FROM pending_registrations WHERE username = @username";
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(deleteQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(deleteQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@username", username);
                             cmd.ExecuteNonQuery();
@@ -790,11 +791,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "DELETE FROM pending_registrations WHERE username = @username";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@username", username);
                         return cmd.ExecuteNonQuery() > 0;
@@ -803,7 +804,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка отклонения: {ex.Message}", "Ошибка",
+                MessageBox.Show($"Ошибка отклонения: {ex.Message}", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
@@ -811,8 +812,8 @@ namespace Authh
 
         public static void DeleteUser(string username)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
-            using (var cmd = new System.Data.SqlClient.SqlCommand("DELETE FROM users WHERE username = @username", conn))
+            using (var conn = new SqlConnection(ConnectionString))
+            using (var cmd = new SqlCommand("DELETE FROM users WHERE username = @username", conn))
             {
                 cmd.Parameters.AddWithValue("@username", username);
                 conn.Open();
@@ -823,14 +824,14 @@ namespace Authh
         public static List<PurchaseRequest> GetPurchaseRequests()
         {
             List<PurchaseRequest> requests = new List<PurchaseRequest>();
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+            using (var conn = new SqlConnection(ConnectionString))
             {
                 string query = @"
                     SELECT pr.*, u.full_name as created_by_name 
                     FROM purchase_requests pr 
                     JOIN users u ON pr.created_by = u.id 
                     ORDER BY pr.created_date DESC";
-                using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                using (var cmd = new SqlCommand(query, conn))
                 {
                     conn.Open();
                     using (var reader = cmd.ExecuteReader())
@@ -859,7 +860,7 @@ namespace Authh
 
         public static int AddPurchaseRequest(PurchaseRequest request)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+            using (var conn = new SqlConnection(ConnectionString))
             {
                 conn.Open();
                 // Прочитанный бюджет заблокирован до конца транзакции: две заявки не пройдут проверку
@@ -875,7 +876,7 @@ namespace Authh
                         decimal currentBudget = GetSystemBudget(conn, transaction);
                         if (totalAmount > currentBudget)
                         {
-                            throw new Exception($"Недостаточно средств в бюджете. Доступно: {currentBudget:N0} ₽, требуется: {totalAmount:N0} ₽"); ;
+                            throw new Exception($"Недостаточно средств в бюджете. Доступно: {currentBudget:N0} ₽, требуется: {totalAmount:N0} ₽");
                         }
 
                         // 3. Добавляем заявку
@@ -884,7 +885,7 @@ namespace Authh
                         VALUES (@product_name, @category, @quantity, @price, @supplier, @delivery_days, @status, @created_by);
                         SELECT SCOPE_IDENTITY();";
 
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(insertQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(insertQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@product_name", request.ProductName);
                             cmd.Parameters.AddWithValue("@category", request.Category);
@@ -926,7 +927,7 @@ namespace Authh
         }
 
         private static void AddBudgetHistory(decimal oldAmount, decimal newAmount, string description,
-            System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
+            SqlConnection connection, SqlTransaction transaction)
         {
             try
             {
@@ -944,7 +945,7 @@ namespace Authh
                     FOREIGN KEY (changed_by) REFERENCES users(id)
                 )";
 
-                using (var cmd = new System.Data.SqlClient.SqlCommand(createHistoryTable, connection, transaction))
+                using (var cmd = new SqlCommand(createHistoryTable, connection, transaction))
                 {
                     cmd.ExecuteNonQuery();
                 }
@@ -954,7 +955,7 @@ namespace Authh
                 INSERT INTO budget_history (old_amount, new_amount, change_amount, description, changed_by)
                 VALUES (@old_amount, @new_amount, @change_amount, @description, @changed_by)";
 
-                using (var cmd = new System.Data.SqlClient.SqlCommand(insertHistory, connection, transaction))
+                using (var cmd = new SqlCommand(insertHistory, connection, transaction))
                 {
                     cmd.Parameters.AddWithValue("@old_amount", oldAmount);
                     cmd.Parameters.AddWithValue("@new_amount", newAmount);
@@ -974,7 +975,7 @@ namespace Authh
 
         public static bool DeletePurchaseRequestWithRefund(int requestId)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+            using (var conn = new SqlConnection(ConnectionString))
             {
                 conn.Open();
                 using (var transaction = conn.BeginTransaction())
@@ -988,7 +989,7 @@ namespace Authh
                     WHERE id = @id";
                         decimal refundAmount = 0;
 
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn, transaction))
+                        using (var cmd = new SqlCommand(query, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@id", requestId);
                             using (var reader = cmd.ExecuteReader())
@@ -1014,7 +1015,7 @@ namespace Authh
                         updated_by = @updated_by,
                         updated_date = GETDATE()";
 
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(refundQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(refundQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@amount", refundAmount);
                             cmd.Parameters.AddWithValue("@updated_by", GetCurrentUserId());
@@ -1023,7 +1024,7 @@ namespace Authh
 
                         // 3. Удаляем заявку
                         string deleteQuery = "DELETE FROM purchase_requests WHERE id = @id";
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(deleteQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(deleteQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@id", requestId);
                             cmd.ExecuteNonQuery();
@@ -1059,8 +1060,8 @@ namespace Authh
 
         public static void UpdatePurchaseRequestStatus(int requestId, string status)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
-            using (var cmd = new System.Data.SqlClient.SqlCommand("UPDATE purchase_requests SET status = @status WHERE id = @id", conn))
+            using (var conn = new SqlConnection(ConnectionString))
+            using (var cmd = new SqlCommand("UPDATE purchase_requests SET status = @status WHERE id = @id", conn))
             {
                 cmd.Parameters.AddWithValue("@status", status);
                 cmd.Parameters.AddWithValue("@id", requestId);
@@ -1071,8 +1072,8 @@ namespace Authh
 
         public static void DeletePurchaseRequest(int requestId)
         {
-            using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
-            using (var cmd = new System.Data.SqlClient.SqlCommand("DELETE FROM purchase_requests WHERE id = @id", conn))
+            using (var conn = new SqlConnection(ConnectionString))
+            using (var cmd = new SqlCommand("DELETE FROM purchase_requests WHERE id = @id", conn))
             {
                 cmd.Parameters.AddWithValue("@id", requestId);
                 conn.Open();
@@ -1084,11 +1085,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "UPDATE users SET password = @password WHERE id = @id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@password", newPassword);
                         cmd.Parameters.AddWithValue("@id", userId);
@@ -1098,7 +1099,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка смены пароля: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show($"Ошибка смены пароля: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
         }
@@ -1107,7 +1108,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
 
@@ -1120,7 +1121,7 @@ namespace Authh
                     is_admin = @is_admin
                 WHERE id = @id";
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@username", user.Username);
                         cmd.Parameters.AddWithValue("@full_name", user.FullName);
@@ -1142,7 +1143,7 @@ namespace Authh
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Ошибка обновления пользователя: {ex.Message}", "Ошибка",
+                MessageBox.Show($"Ошибка обновления пользователя: {ex.Message}", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return false;
@@ -1152,7 +1153,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
 
@@ -1162,7 +1163,7 @@ namespace Authh
                     {
                         // Удаляем старые разрешения
                         string deletePermsQuery = "DELETE FROM user_permissions WHERE user_id = @user_id";
-                        using (var cmd = new System.Data.SqlClient.SqlCommand(deletePermsQuery, conn, transaction))
+                        using (var cmd = new SqlCommand(deletePermsQuery, conn, transaction))
                         {
                             cmd.Parameters.AddWithValue("@user_id", userId);
                             cmd.ExecuteNonQuery();
@@ -1187,11 +1188,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "UPDATE purchase_requests SET price = @price WHERE id = @id";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@price", newPrice);
                         cmd.Parameters.AddWithValue("@id", requestId);
@@ -1212,11 +1213,11 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = "SELECT COUNT(*) FROM users WHERE email = @email";
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@email", email);
                         var result = cmd.ExecuteScalar();
@@ -1233,7 +1234,7 @@ namespace Authh
             }
         }
 
-        public static decimal GetSystemBudget(System.Data.SqlClient.SqlConnection connection = null, System.Data.SqlClient.SqlTransaction transaction = null)
+        public static decimal GetSystemBudget(SqlConnection connection = null, SqlTransaction transaction = null)
         {
             bool needToCloseConnection = false;
             try
@@ -1242,14 +1243,14 @@ namespace Authh
 
                 if (connection == null)
                 {
-                    connection = new System.Data.SqlClient.SqlConnection(ConnectionString);
+                    connection = new SqlConnection(ConnectionString);
                     connection.Open();
                     needToCloseConnection = true;
                 }
 
                 using (var cmd = transaction != null
-                    ? new System.Data.SqlClient.SqlCommand(query, connection, transaction)
-                    : new System.Data.SqlClient.SqlCommand(query, connection))
+                    ? new SqlCommand(query, connection, transaction)
+                    : new SqlCommand(query, connection))
                 {
                     // Нет строки бюджета - бюджет не задан
                     var result = cmd.ExecuteScalar();
@@ -1275,7 +1276,7 @@ namespace Authh
             return GetSystemBudget(null, null);
         }
 
-        private static bool DeductFromBudget(decimal amount, System.Data.SqlClient.SqlConnection connection, System.Data.SqlClient.SqlTransaction transaction)
+        private static bool DeductFromBudget(decimal amount, SqlConnection connection, SqlTransaction transaction)
         {
             try
             {
@@ -1285,7 +1286,7 @@ namespace Authh
                     updated_by = @updated_by,
                     updated_date = GETDATE()";
 
-                using (var cmd = new System.Data.SqlClient.SqlCommand(query, connection, transaction))
+                using (var cmd = new SqlCommand(query, connection, transaction))
                 {
                     cmd.Parameters.AddWithValue("@amount", amount);
                     cmd.Parameters.AddWithValue("@updated_by", GetCurrentUserId());
@@ -1302,7 +1303,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"
@@ -1311,7 +1312,7 @@ namespace Authh
                 ELSE
                     INSERT INTO system_budget (total_budget, updated_by) VALUES (@budget, @updated_by)";
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@budget", newBudget);
                         cmd.Parameters.AddWithValue("@updated_by", GetCurrentUserId());
@@ -1330,7 +1331,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"
@@ -1339,7 +1340,7 @@ namespace Authh
                     updated_by = @updated_by,
                     updated_date = GETDATE()";
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@amount", amount);
                         cmd.Parameters.AddWithValue("@updated_by", GetCurrentUserId());
@@ -1358,7 +1359,7 @@ namespace Authh
         {
             try
             {
-                using (var conn = new System.Data.SqlClient.SqlConnection(ConnectionString))
+                using (var conn = new SqlConnection(ConnectionString))
                 {
                     conn.Open();
                     string query = @"
@@ -1367,7 +1368,7 @@ namespace Authh
                     updated_by = @updated_by,
                     updated_date = GETDATE()";
 
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(query, conn))
+                    using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@amount", amount);
                         cmd.Parameters.AddWithValue("@updated_by", GetCurrentUserId());
