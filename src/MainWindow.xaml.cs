@@ -413,7 +413,7 @@ namespace Authh
         {
             try
             {
-                var saveFileDialog = new Microsoft.Win32.SaveFileDialog();
+                var saveFileDialog = new SaveFileDialog();
 
                 switch (format.ToLower())
                 {
@@ -632,7 +632,7 @@ namespace Authh
             try
             {
                 // Получаем ТЕКУЩИЙ бюджет из базы
-                decimal amount = (decimal)request.Quantity * request.Price;
+                decimal amount = request.Quantity * request.Price;
                 decimal currentBudget = DatabaseHelper.GetSystemBudget();
 
                 // ПРОВЕРКА: Только смотрим, не списываем
